@@ -245,12 +245,12 @@ namespace SolroNo
 	        string nDISKSIZE="/solrono_prop/DISKSIZE";
 	
 	        string GUID = "";
-	        string DISKSIZE="";
+	        string DISKSIZE=""+m_diskSize;
 
             try
             {
 	            // FIREWIREGUID holds the first 16 characters of the serial and SERIALNUMBER holds
-	            // all of it. DISKSIZE is always written as an empty string here.
+	            // all of it. DISKSIZE gets m_diskSize, the total that FUNCTION 8 measures, as decimal text.
 	            for(int i=0; i<16; i++)
 		            GUID += m_phone.Device.serial[i];
 
