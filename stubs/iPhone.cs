@@ -131,9 +131,16 @@ namespace SolroNo
             }
         }
 
-        public void DeleteFile(String path)
+        /// <summary>
+        /// Deletes a file; false when there is none.
+        /// </summary>
+        public bool DeleteFile(String path)
         {
-            File.Delete(Local(path));
+            String local = Local(path);
+            if (!File.Exists(local))
+                return false;
+            File.Delete(local);
+            return true;
         }
 
         /// <summary>
