@@ -89,18 +89,12 @@ namespace SolroNo
 
         public String[] GetFiles(String path)
         {
-            String[] files = Directory.GetFiles(Local(path));
-            for (int i = 0; i < files.Length; i++)
-                files[i] = Path.GetFileName(files[i]);
-            return files;
+            return Array.ConvertAll(Directory.GetFiles(Local(path)), Path.GetFileName);
         }
 
         public String[] GetDirectories(String path)
         {
-            String[] directories = Directory.GetDirectories(Local(path));
-            for (int i = 0; i < directories.Length; i++)
-                directories[i] = Path.GetFileName(directories[i]);
-            return directories;
+            return Array.ConvertAll(Directory.GetDirectories(Local(path)), Path.GetFileName);
         }
 
         /// <summary>
