@@ -210,8 +210,11 @@ namespace SolroNo
         public void Connecting(object sender, ConnectEventArgs args)
         {
             // m_flag tracks progress for the polling callers. Program sets it to 0, it becomes 1
-            // once a device is seen, and it becomes 2 when the work is done.
+            // once a device is seen, 2 when the work is done, and 3 when the handler ends without
+            // finishing it.
             m_flag = 1;
+            try
+            {
 
             m_phone.GetFiles("/");
 
@@ -973,9 +976,18 @@ namespace SolroNo
 			        }
 		        }
 	        }
-	        // Callers stop waiting only when this line is reached. Every early return above leaves
-	        // m_flag at 1.
 	        m_flag = 2;
+            }
+            catch (System.Exception e)
+            {
+                // An exception ends the handler as an early return does, and not the process.
+            }
+            finally
+            {
+                // Every early return above ends here with m_flag 3, so that callers stop waiting.
+                if (m_flag != 2)
+                    m_flag = 3;
+            }
         }
 
         /// <summary>
@@ -2523,14 +2535,21 @@ namespace SolroNo
         public UInt64 GetFilesDiskSize()
         {
             // Each of these entry points starts a run, polls m_flag every 25 ms until the handler
-            // finishes, and then unsubscribes the handler.
+            // ends, or about 5 s pass with no device seen, and then unsubscribes the handler.
             Program("", "", "", GET_FILES_SIZE_DEVICE, false);
 
             System.Threading.Thread.Sleep(200);
 
-            while (m_flag != 2)
+            int itemp = 0;
+            while (m_flag < 2)
             {
                 System.Threading.Thread.Sleep(25);
+
+                if (m_flag == 0)
+                    itemp++;
+
+                if (itemp > 200)
+                    break;
             }
 
             System.Threading.Thread.Sleep(200);
@@ -2549,7 +2568,7 @@ namespace SolroNo
             int itemp = 0;
             // The timeout counts only ticks while no device has been seen (m_flag 0). After about
             // 200 ticks of 25 ms, roughly 5 s, it gives up with type 0.
-            while (m_flag != 2)
+            while (m_flag < 2)
             {
                 System.Threading.Thread.Sleep(25);
 
@@ -2567,6 +2586,10 @@ namespace SolroNo
 
             m_phone.Connect -= new ConnectEventHandler(Connecting);
 
+            // A handler that ended early named no type.
+            if (m_flag != 2)
+                m_deviceType = 0;
+
             return m_deviceType;
         }
 
@@ -2576,9 +2599,16 @@ namespace SolroNo
 
             System.Threading.Thread.Sleep(200);
 
-            while (m_flag != 2)
+            int itemp = 0;
+            while (m_flag < 2)
             {
                 System.Threading.Thread.Sleep(25);
+
+                if (m_flag == 0)
+                    itemp++;
+
+                if (itemp > 200)
+                    break;
             }
 
             System.Threading.Thread.Sleep(200);
@@ -2596,7 +2626,7 @@ namespace SolroNo
             System.Threading.Thread.Sleep(200);
 
             // This wait also ends if the device goes away.
-            while ((m_flag != 2) && (m_phone.IsConnected))
+            while ((m_flag < 2) && (m_phone.IsConnected))
             {
                 System.Threading.Thread.Sleep(25);
             }
@@ -2660,7 +2690,7 @@ namespace SolroNo
             catch (System.Exception e)
             {
                 // Return codes: 1 means the settings file could not be loaded, 2 means a required
-                // node is missing, and 0 means the requested function ran.
+                // node is missing, 3 means the function did not run, and 0 means it ran.
                 return 1;
             }
 
@@ -2707,14 +2737,26 @@ namespace SolroNo
 	        System.Threading.Thread.Sleep(500);
 
             int res = 0;
-	        while(m_flag != 2)
+            int itemp = 0;
+	        while(m_flag < 2)
 	        {	
 		          System.Threading.Thread.Sleep(50);
+
+		          // About 5 s with no device seen ends the wait.
+		          if (m_flag == 0)
+		              itemp++;
+
+		          if (itemp > 100)
+		              break;
 	        }
 	
 	        System.Threading.Thread.Sleep(200);
 
 	        m_phone.Connect -= new ConnectEventHandler(Connecting);
+
+	        // 3: no device came, or the handler ended without running the function.
+	        if (m_flag != 2)
+	            res = 3;
 
             return res;
         }

@@ -124,11 +124,28 @@ namespace SolroNo.Tests
         }
 
         [Fact]
-        public void WithNoDevice_DeviceIsConnectedGivesMinusOneAndGetDeviceTypeZero()
+        public void WithNoDevice_EveryCallEndsAndSaysSo()
         {
             IConnect connect = new CConnect();
             Assert.Equal(-1, connect.DeviceIsConnected());
             Assert.Equal(0, new CConnect().GetDeviceType());
+            Assert.Equal(0UL, new CConnect().GetFileSize());
+            Assert.Equal(0UL, new CConnect().GetFilesDiskSize());
+            Assert.Equal(3, DoXML("FUNCTION=1", "PATHDB=" + pc));
+        }
+
+        [Fact]
+        public void WhenTheDevicesPartStopsEarly_EveryCallEndsAndSaysSo()
+        {
+            Plug(IPod);
+            Put("/iTunes_Control/iTunes/iTunesDB", 3000);
+            // FIREWIREGUID takes 16 characters of the serial: a shorter one stops the handler.
+            Environment.SetEnvironmentVariable("DEVICE_SERIAL", "short");
+
+            Assert.Equal(0, new CConnect().GetDeviceType());
+            Assert.Equal(1, new CConnect().DeviceIsConnected());
+            Assert.Equal(3, DoXML("FUNCTION=1", "PATHDB=" + pc));
+            Assert.False(File.Exists(pc + "iTunesDB"));
         }
 
         [Fact]
@@ -269,6 +286,10 @@ namespace SolroNo.Tests
             Assert.Equal(0, DoXML("FUNCTION=7", "PATHDB=" + pc));
 
             Assert.Equal(prefs, OnDevice("/iTunes_Control/iTunes/iTunesPrefs"));
+
+            // With no file to upload the function fails, and the process goes on.
+            File.Delete(pc + "iTunesPrefs");
+            Assert.Equal(3, DoXML("FUNCTION=7", "PATHDB=" + pc));
         }
 
         [Fact]
@@ -296,6 +317,9 @@ namespace SolroNo.Tests
 
             IConnect connect = new CConnect();
             Assert.Equal(5000UL, connect.GetFileSize());
+
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("<PATHTO>/iTunes_Control/Music/F00/AAAA.mp3</PATHTO>", ""));
+            Assert.Equal(0UL, new CConnect().GetFileSize());
         }
 
         [Fact]
