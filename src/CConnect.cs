@@ -1669,7 +1669,7 @@ namespace SolroNo
                     {
                         // The open is only a probe of whether a file can be created at this path.
                         // Any exception counts as failure for the whole folder.
-                        iPhoneFile.Open(m_phone, path0, FileAccess.Write, resCreate);
+                        iPhoneFile.Open(m_phone, path0, FileAccess.Write, resCreate).Close();
                     }
                     catch (System.Exception e)
                     {
@@ -1681,7 +1681,7 @@ namespace SolroNo
 
                     if (created)
                     {
-                        if (!m_phone.Exists(path0))
+                        if (m_phone.Exists(path0))
                             m_phone.DeleteFile(path0);
 
                         return path0;

@@ -7,7 +7,7 @@ namespace SolroNo
 {
     public class iPhoneFile : FileStream
     {
-        // Shared access, so that a file still held open (GetTrackPath's probe) can be opened again.
+        // Shared access: a device file can be opened again while another handle still holds it.
         private iPhoneFile(String path, FileMode fileMode, FileAccess mode)
             : base(path, fileMode, mode, FileShare.ReadWrite | FileShare.Delete)
         {
