@@ -1093,7 +1093,8 @@ namespace SolroNo
 	        }
 	        catch(System.Exception e)
 	        {
-                return;
+                // Passed on, so that the handler ends early and DoXML reports that nothing was copied.
+                throw;
 	        }
 
             // The database is written as "iTunesDB" under the given prefix, so the prefix must end
@@ -1198,7 +1199,8 @@ namespace SolroNo
 	        }
 	        catch(System.Exception e)
 	        {
-                return;
+                // Passed on, so that the handler ends early and DoXML reports that nothing was copied.
+                throw;
 	        }
 
             String newPath = path + "iTunesDB";
