@@ -1617,8 +1617,8 @@ namespace SolroNo
         //--------------------------------------------------
         public String GetTrackPath(String path)
         {
-            String MP3 = "";
-            String MP3Reverse = "";
+            String extension = "";
+            String reversedExtension = "";
             int i;
 
             // The extension is taken by walking back from the end up to and including the last
@@ -1626,42 +1626,42 @@ namespace SolroNo
             // everything except the first character is taken. Index 0 is never read.
             for (i = path.Length - 1; i > 0; i--)
             {
-                MP3Reverse = MP3Reverse + path[i];
+                reversedExtension = reversedExtension + path[i];
                 if (path[i] == '.') break;
             }
-            for (int j = 0; j < MP3Reverse.Length; j++)
-                MP3 = MP3 + MP3Reverse[MP3Reverse.Length - 1 - j];
+            for (int j = 0; j < reversedExtension.Length; j++)
+                extension = extension + reversedExtension[reversedExtension.Length - 1 - j];
 
             // create directory;	
             String res1 = "F00";
-            int itemp = 0;
+            int folderIndex = 0;
             String res2 = "AAAA";
-            String path0;
+            String trackPath;
             // Only the two recognised layouts get a music root. For any other device type the
             // result is "", which callers store as the new track path.
             if (m_deviceType == DCAT_IDEVICE)
-                path0 = "/iTunes_Control/Music/";
+                trackPath = "/iTunes_Control/Music/";
             else
 			    if (m_deviceType == DCAT_IPHONE)
-				    path0 = "/var/mobile/Media/iTunes_Control/Music/";
+				    trackPath = "/var/mobile/Media/iTunes_Control/Music/";
 			    else
 				    return "";
 
-            int pathLength = path0.Length;
-            path0 += res1;
+            int pathLength = trackPath.Length;
+            trackPath += res1;
 
             // The folder must already exist or be creatable, otherwise no name is returned.
-            if ((!m_phone.Exists(path0)) && (!m_phone.CreateDirectory(path0))) return "";
+            if ((!m_phone.Exists(trackPath)) && (!m_phone.CreateDirectory(trackPath))) return "";
 
-            path0 += "/";
+            trackPath += "/";
 
-            path0 += res2;
-            path0 += MP3;
+            trackPath += res2;
+            trackPath += extension;
 
-            UInt32 resFile = 0;
+            UInt32 fileIndex = 0;
             while (true)
             {
-                if (!m_phone.Exists(path0))
+                if (!m_phone.Exists(trackPath))
                 {
                     /////////проверка на возможность создание файла в новом месте  
                     int resCreate = 0;
@@ -1671,62 +1671,60 @@ namespace SolroNo
                     {
                         // The open is only a probe of whether a file can be created at this path.
                         // Any exception counts as failure for the whole folder.
-                        iPhoneFile.Open(m_phone, path0, FileAccess.Write, resCreate).Close();
+                        iPhoneFile.Open(m_phone, trackPath, FileAccess.Write, resCreate).Close();
                     }
                     catch (System.Exception e)
                     {
                         // Setting 4999 makes the increment below reach 5000, so a folder where a
                         // create fails is abandoned at once and the search moves to the next Fnn.
-                        resFile = 4999;
+                        fileIndex = 4999;
                         created = false;
                     }
 
                     if (created)
                     {
-                        if (m_phone.Exists(path0))
-                            m_phone.DeleteFile(path0);
+                        if (m_phone.Exists(trackPath))
+                            m_phone.DeleteFile(trackPath);
 
-                        return path0;
+                        return trackPath;
                     }
                 }
 
                 // The name part is dropped so the next candidate can be appended to the same
                 // folder prefix.
-                path0 = path0.Substring(0, pathLength);
-                path0 += res1;
-                path0 += "/";
+                trackPath = trackPath.Substring(0, pathLength);
+                trackPath += res1;
+                trackPath += "/";
 
 
-                resFile++;
+                fileIndex++;
 
                 // After index 4999 the search moves on to the next folder. Indexes 0 to 4999 give
                 // names "AAAA" to "AHKH", well below the 26^4 the four letters could hold.
-                if (resFile == 5000)
+                if (fileIndex == 5000)
                 {
                     
-                    int res11, res22;
-                    int aaa, bbb;
+                    int tens, units;
 
                     // A 100th folder is never tried. After F99 is exhausted the method gives up
                     // with "".
-                    if (itemp == 99)
+                    if (folderIndex == 99)
                     {
                         return "";
                     }
                     
-                    resFile = 0;
+                    fileIndex = 0;
 
-                    itemp = itemp + 1;
-                    path0 = path0.Substring(0, pathLength);
+                    folderIndex = folderIndex + 1;
+                    trackPath = trackPath.Substring(0, pathLength);
 
                     //create new directoy after exhausting of file list in the previous;
-                    res11 = itemp / 10;
-                    res22 = itemp - 10 * res11;
+                    tens = folderIndex / 10;
+                    units = folderIndex - 10 * tens;
 
                     res1 = "F";
 
-                    aaa = res11;
-                    switch (aaa)
+                    switch (tens)
                     {
                         case 0:
                             {
@@ -1789,8 +1787,7 @@ namespace SolroNo
                             }
                     }
 
-                    bbb = res22;
-                    switch (bbb)
+                    switch (units)
                     {
                         case 0:
                             {
@@ -1853,37 +1850,28 @@ namespace SolroNo
                                 break;
                             }
                     }
-                    path0 += res1;
+                    trackPath += res1;
                     // if directory exists or can be created
-                    if ((!m_phone.Exists(path0)) && (!m_phone.CreateDirectory(path0))) return "";
+                    if ((!m_phone.Exists(trackPath)) && (!m_phone.CreateDirectory(trackPath))) return "";
 
-                    path0 += "/";
+                    trackPath += "/";
                 }
 
                 // Only the index changes between tries, so the first try in a folder is "AAAA" and
                 // a failed one is followed by "AAAB".
-                UInt32 indexTemp = resFile;
-
                 res2 = "";
 
-                int iItemp;
-                UInt32 itemp16, itemp8, itemp4, itemp2;
-                int aaaItemp16;
-                int waaaItemp8;
-                int cccItemp4;
-                int eeeItemp2;
+                UInt32 digit1, digit2, digit3, digit4;
 
                 // The index is written as four base-26 digits, most significant first, with A as
                 // 0. For example, 703 gives 703/17576=0 (A), 703/676=1 (B), 703/26-26=1 (B) and
                 // 703-27*26=1 (B), so the name is "ABBB".
-                itemp16 = indexTemp / (26 * 676);
-                itemp8 = indexTemp / 676 - itemp16 * 26;
-                itemp4 = indexTemp / 26 - indexTemp / 676 * 26;
-                itemp2 = indexTemp - (indexTemp / 26) * 26;
+                digit1 = fileIndex / (26 * 676);
+                digit2 = fileIndex / 676 - digit1 * 26;
+                digit3 = fileIndex / 26 - fileIndex / 676 * 26;
+                digit4 = fileIndex - (fileIndex / 26) * 26;
 
-                iItemp = (int)itemp16;
-                aaaItemp16 = iItemp;
-                switch (aaaItemp16)
+                switch (digit1)
                 {
                     case 0:
                         {
@@ -2043,9 +2031,7 @@ namespace SolroNo
                         }
                 }
 
-                iItemp = (int)itemp8;
-                waaaItemp8 = iItemp;
-                switch (waaaItemp8)
+                switch (digit2)
                 {
                     case 0:
                         {
@@ -2205,9 +2191,7 @@ namespace SolroNo
                         }
                 }
 
-                iItemp = (int)itemp4;
-                cccItemp4 = iItemp;
-                switch (cccItemp4)
+                switch (digit3)
                 {
                     case 0:
                         {
@@ -2367,9 +2351,7 @@ namespace SolroNo
                         }
                 }
 
-                iItemp = (int)itemp2;
-                eeeItemp2 = iItemp;
-                switch (eeeItemp2)
+                switch (digit4)
                 {
                     case 0:
                         {
@@ -2529,8 +2511,8 @@ namespace SolroNo
                         }
                 }
 
-                path0 += res2;
-                path0 += MP3;
+                trackPath += res2;
+                trackPath += extension;
             }
         }
 
