@@ -1004,13 +1004,12 @@ namespace SolroNo
             writer = iPhoneFile.Open(m_phone, "/iTunes_Control/iTunes/iTunesDB.bak", FileAccess.Write, res2);
 
 
-            using (StreamWriter streamWriter = new StreamWriter((Stream)writer))
+            using (StreamWriter streamWriter = new StreamWriter(writer))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     // This is a block copy. A first read shorter than the block is the whole file.
                     // Otherwise full blocks are written until a read comes back short, and the
@@ -1050,13 +1049,12 @@ namespace SolroNo
             writer = iPhoneFile.Open(m_phone, "/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", FileAccess.Write, res2);
 
 
-            using (StreamWriter streamWriter = new StreamWriter((Stream)writer))
+            using (StreamWriter streamWriter = new StreamWriter(writer))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
                     if (bytesRead < BLOCK_DB && bytesRead > 0)
@@ -1107,11 +1105,10 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(newPath))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
                     if (bytesRead < BLOCK_DB && bytesRead > 0)
@@ -1157,25 +1154,25 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(newPath))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
                     // Preference files are copied in 1 KiB blocks.
                     int maxBlockIP = 1024;
                     byte[] data = new byte[maxBlockIP];
 
-                    bytesRead = streamReader.BaseStream.Read(data, 0, 1024);
-                    if (bytesRead < 1024 && bytesRead > 0)
+                    bytesRead = streamReader.BaseStream.Read(data, 0, maxBlockIP);
+                    if (bytesRead < maxBlockIP && bytesRead > 0)
                     {
                         streamWriter.BaseStream.Write(data, 0, bytesRead);
                     }
                     else
                     {
-                        while (bytesRead == 1024)
+                        while (bytesRead == maxBlockIP)
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
-                            if (bytesRead < 1024 && bytesRead > 0)
+                            if (bytesRead < maxBlockIP && bytesRead > 0)
                             {
                                 streamWriter.BaseStream.Write(data, 0, bytesRead);
                                 break;
@@ -1209,11 +1206,10 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(newPath))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
                     if (bytesRead < BLOCK_DB && bytesRead > 0)
@@ -1259,24 +1255,24 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(newPath))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
                     int maxBlockIP = 1024;
                     byte[] data = new byte[maxBlockIP];
 
-                    bytesRead = streamReader.BaseStream.Read(data, 0, 1024);
-                    if (bytesRead < 1024 && bytesRead > 0)
+                    bytesRead = streamReader.BaseStream.Read(data, 0, maxBlockIP);
+                    if (bytesRead < maxBlockIP && bytesRead > 0)
                     {
                         streamWriter.BaseStream.Write(data, 0, bytesRead);
                     }
                     else
                     {
-                        while (bytesRead == 1024)
+                        while (bytesRead == maxBlockIP)
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
-                            if (bytesRead < 1024 && bytesRead > 0)
+                            if (bytesRead < maxBlockIP && bytesRead > 0)
                             {
                                 streamWriter.BaseStream.Write(data, 0, bytesRead);
                                 break;
@@ -1311,8 +1307,7 @@ namespace SolroNo
                 using (StreamReader streamReader = new StreamReader(path))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
                     m_size = (UInt64)bytesRead;
@@ -1373,20 +1368,20 @@ namespace SolroNo
                     int maxBlockIP = 1024;
                     byte[] data = new byte[maxBlockIP];
 
-                    bytesRead = streamReader.BaseStream.Read(data, 0, 1024);
+                    bytesRead = streamReader.BaseStream.Read(data, 0, maxBlockIP);
 
-                    if (bytesRead < 1024 && bytesRead > 0)
+                    if (bytesRead < maxBlockIP && bytesRead > 0)
                     {
                         streamWriter.BaseStream.Write(data, 0, bytesRead);
                     }
                     else
                     {
-                        while (bytesRead == 1024)
+                        while (bytesRead == maxBlockIP)
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
 
-                            if (bytesRead < 1024 && bytesRead > 0)
+                            if (bytesRead < maxBlockIP && bytesRead > 0)
                             {
                                 streamWriter.BaseStream.Write(data, 0, bytesRead);
                                 break;
@@ -1413,13 +1408,12 @@ namespace SolroNo
                 return 0;
             }
 
-            using (StreamWriter streamWriter = new StreamWriter((Stream)writer))
+            using (StreamWriter streamWriter = new StreamWriter(writer))
             {
                 using (StreamReader streamReader = new StreamReader(path))
                 {
                     int bytesRead;
-                    int maxBlockDB = BLOCK_DB;
-                    byte[] data = new byte[maxBlockDB];
+                    byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
                     m_size = (UInt64)bytesRead;
@@ -1467,7 +1461,7 @@ namespace SolroNo
                 return;
             }
 
-            using (StreamWriter streamWriter = new StreamWriter((Stream)writer))
+            using (StreamWriter streamWriter = new StreamWriter(writer))
             {
                 using (StreamReader streamReader = new StreamReader(path))
                 {
@@ -1475,20 +1469,20 @@ namespace SolroNo
                     int maxBlockIP = 1024;
                     byte[] data = new byte[maxBlockIP];
 
-                    bytesRead = streamReader.BaseStream.Read(data, 0, 1024);
+                    bytesRead = streamReader.BaseStream.Read(data, 0, maxBlockIP);
 
-                    if (bytesRead < 1024 && bytesRead > 0)
+                    if (bytesRead < maxBlockIP && bytesRead > 0)
                     {
                         streamWriter.BaseStream.Write(data, 0, bytesRead);
                     }
                     else
                     {
-                        while (bytesRead == 1024)
+                        while (bytesRead == maxBlockIP)
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
 
-                            if (bytesRead < 1024 && bytesRead > 0)
+                            if (bytesRead < maxBlockIP && bytesRead > 0)
                             {
                                 streamWriter.BaseStream.Write(data, 0, bytesRead);
                                 break;
@@ -1520,7 +1514,7 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(m_pathTo))
             {
-                using (StreamReader streamReader = new StreamReader((Stream)reader))
+                using (StreamReader streamReader = new StreamReader(reader))
                 {
                     int bytesRead;
                     // Files from the device are copied in 5 KiB blocks, and files to the device in
@@ -1528,18 +1522,18 @@ namespace SolroNo
                     int maxBlockSize = 5 * 1024;
                     byte[] data = new byte[maxBlockSize];
 
-                    bytesRead = streamReader.BaseStream.Read(data, 0, 5 * 1024);
-                    if (bytesRead < 5 * 1024 && bytesRead > 0)
+                    bytesRead = streamReader.BaseStream.Read(data, 0, maxBlockSize);
+                    if (bytesRead < maxBlockSize && bytesRead > 0)
                     {
                         streamWriter.BaseStream.Write(data, 0, bytesRead);
                     }
                     else
                     {
-                        while (bytesRead == 5 * 1024)
+                        while (bytesRead == maxBlockSize)
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
-                            if (bytesRead < 5 * 1024 && bytesRead > 0)
+                            if (bytesRead < maxBlockSize && bytesRead > 0)
                             {
                                 streamWriter.BaseStream.Write(data, 0, bytesRead);
                                 break;
@@ -1571,13 +1565,12 @@ namespace SolroNo
                 return 0;
             }
 
-            using (StreamWriter streamWriter = new StreamWriter((Stream)writer))
+            using (StreamWriter streamWriter = new StreamWriter(writer))
             {
                 using (StreamReader streamReader = new StreamReader(m_pathFrom))
                 {
                     int bytesRead;
-                    int maxBlockSize = BLOCK_SIZE;
-                    byte[] data = new byte[maxBlockSize];
+                    byte[] data = new byte[BLOCK_SIZE];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_SIZE);
                     m_size = (UInt64)bytesRead;
