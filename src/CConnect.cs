@@ -395,14 +395,14 @@ namespace SolroNo
 							        {
 								        ok = "FALSE";
 
-								        UInt64 m_size1 = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB", m_phone);
-								        UInt64 m_size2 = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+								        UInt64 dbSize = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB", m_phone);
+								        UInt64 bakSize = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 					
 
 								        // The backup is only put back when its size differs from
 								        // the current database. A bak equal in size to the new
 								        // database is left in place.
-								        if(m_size1 != m_size2)
+								        if(dbSize != bakSize)
 								        {
 								            RestoreFromBak1();
 								        }
@@ -428,11 +428,11 @@ namespace SolroNo
 								        {
 									        ok = "FALSE";
 
-									        UInt64 m_size1 = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB", m_phone);
-									        UInt64 m_size2 = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+									        UInt64 dbSize = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB", m_phone);
+									        UInt64 bakSize = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 						
 
-									        if(m_size1 != m_size2)
+									        if(dbSize != bakSize)
 									        {
 										        RestoreFromBak1();
 									        }
@@ -739,11 +739,11 @@ namespace SolroNo
 						        {
 							        ok = "FALSE";
 
-							        UInt64 m_size1 = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB", m_phone);
-							        UInt64 m_size2 = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+							        UInt64 dbSize = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB", m_phone);
+							        UInt64 bakSize = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 					
 
-							        if(m_size1 != m_size2)
+							        if(dbSize != bakSize)
 							        {
 									        RestoreFromBak2();
 							        }
@@ -777,11 +777,11 @@ namespace SolroNo
 						                {
 								                ok = "FALSE";
 
-								                UInt64 m_size1 = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB", m_phone);
-								                UInt64 m_size2 = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+								                UInt64 dbSize = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB", m_phone);
+								                UInt64 bakSize = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 						
 
-								                if(m_size1 != m_size2)
+								                if(dbSize != bakSize)
 								                {
 									                RestoreFromBak2();
 								                }
@@ -1291,7 +1291,7 @@ namespace SolroNo
         public UInt64 CopyDBFromPCToDevice1(String path, int res)
         {
             iPhoneFile writer;
-            UInt64 m_size = 0;
+            UInt64 size = 0;
 
             try
             {
@@ -1310,7 +1310,7 @@ namespace SolroNo
                     byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
-                    m_size = (UInt64)bytesRead;
+                    size = (UInt64)bytesRead;
 
                     if (bytesRead < BLOCK_DB && bytesRead > 0)
                     {
@@ -1324,7 +1324,7 @@ namespace SolroNo
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
                             // A final read of 0 adds nothing, so the total stays exact for files
                             // that are whole multiples of BLOCK_DB.
-                            m_size += (UInt64)bytesRead;
+                            size += (UInt64)bytesRead;
 
                             if (bytesRead < BLOCK_DB && bytesRead > 0)
                             {
@@ -1339,7 +1339,7 @@ namespace SolroNo
                 streamWriter.Close();
             }
 
-            return m_size;
+            return size;
         }
 
         public void CopyPrefsFromPCToDevice1(String path)
@@ -1397,7 +1397,7 @@ namespace SolroNo
         public UInt64 CopyDBFromPCToDevice2(String path, int res)
         {
             iPhoneFile writer;
-            UInt64 m_size = 0;
+            UInt64 size = 0;
 
             try
             {
@@ -1416,7 +1416,7 @@ namespace SolroNo
                     byte[] data = new byte[BLOCK_DB];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_DB);
-                    m_size = (UInt64)bytesRead;
+                    size = (UInt64)bytesRead;
 
                     if (bytesRead < BLOCK_DB && bytesRead > 0)
                     {
@@ -1428,7 +1428,7 @@ namespace SolroNo
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
-                            m_size += (UInt64)bytesRead;
+                            size += (UInt64)bytesRead;
 
                             if (bytesRead < BLOCK_DB && bytesRead > 0)
                             {
@@ -1442,7 +1442,7 @@ namespace SolroNo
 
                 streamWriter.Close();
             }
-            return m_size;
+            return size;
         }
 
         public void CopyPrefsFromPCToDevice2(String path)
@@ -1495,24 +1495,24 @@ namespace SolroNo
             }
         }
 
-        public void CopyFileFromDeviceToPC(String m_pathFrom, String m_pathTo)
+        public void CopyFileFromDeviceToPC(String pathFrom, String pathTo)
         {
             iPhoneFile reader;
             int res1 = 0;
 
             try
 	        {
-		        reader = iPhoneFile.Open(m_phone, m_pathFrom, FileAccess.Read, res1);
+		        reader = iPhoneFile.Open(m_phone, pathFrom, FileAccess.Read, res1);
 	        }
 	        catch(System.Exception e)
 	        {
                 return;
 	        }
 
-            System.IO.FileStream fileTemp = new System.IO.FileStream(m_pathTo, System.IO.FileMode.Create);
+            System.IO.FileStream fileTemp = new System.IO.FileStream(pathTo, System.IO.FileMode.Create);
             fileTemp.Close();
 
-            using (StreamWriter streamWriter = new StreamWriter(m_pathTo))
+            using (StreamWriter streamWriter = new StreamWriter(pathTo))
             {
                 using (StreamReader streamReader = new StreamReader(reader))
                 {
@@ -1550,15 +1550,15 @@ namespace SolroNo
         /// Returns the byte count read from the PC file, which is compared with MESSAGEFILE. It
         /// returns 0 when the device target cannot be opened.
         /// </summary>
-        public UInt64 CopyFileFromPCToDevice(String m_pathFrom, String m_pathTo)
+        public UInt64 CopyFileFromPCToDevice(String pathFrom, String pathTo)
         {
             iPhoneFile writer;
             int res1 = 0;
-            UInt64 m_size = 0;
+            UInt64 size = 0;
 
             try
             {
-                writer = iPhoneFile.Open(m_phone, m_pathTo, FileAccess.Write, res1);
+                writer = iPhoneFile.Open(m_phone, pathTo, FileAccess.Write, res1);
             }
             catch (System.Exception e)
             {
@@ -1567,13 +1567,13 @@ namespace SolroNo
 
             using (StreamWriter streamWriter = new StreamWriter(writer))
             {
-                using (StreamReader streamReader = new StreamReader(m_pathFrom))
+                using (StreamReader streamReader = new StreamReader(pathFrom))
                 {
                     int bytesRead;
                     byte[] data = new byte[BLOCK_SIZE];
 
                     bytesRead = streamReader.BaseStream.Read(data, 0, BLOCK_SIZE);
-                    m_size = (UInt64)bytesRead;
+                    size = (UInt64)bytesRead;
 
                     if (bytesRead < BLOCK_SIZE && bytesRead > 0)
                     {
@@ -1585,7 +1585,7 @@ namespace SolroNo
                         {
                             streamWriter.BaseStream.Write(data, 0, data.Length);
                             bytesRead = streamReader.BaseStream.Read(data, 0, data.Length);
-                            m_size += (UInt64)bytesRead;
+                            size += (UInt64)bytesRead;
 
                             if (bytesRead < BLOCK_SIZE && bytesRead > 0)
                             {
@@ -1600,7 +1600,7 @@ namespace SolroNo
                 streamWriter.Close();
             }
 
-            return m_size;
+            return size;
         }
 
         //--------------------------------------------------
@@ -2623,9 +2623,9 @@ namespace SolroNo
         /// </summary>
         public Boolean RestoreFromBak2()
         {
-            UInt64 m_size = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+            UInt64 bakSize = m_phone.FileSize("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 
-            if (m_size == 0)
+            if (bakSize == 0)
             {
                 m_phone.DeleteFile("/var/mobile/Media/iTunes_Control/iTunes/iTunesDB.bak");
                 return false;
@@ -2638,10 +2638,10 @@ namespace SolroNo
 
         public Boolean RestoreFromBak1()
         {
-            UInt64 m_size = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
+            UInt64 bakSize = m_phone.FileSize("/iTunes_Control/iTunes/iTunesDB.bak", m_phone);
 
 
-            if (m_size == 0)
+            if (bakSize == 0)
             {
                 m_phone.DeleteFile("/iTunes_Control/iTunes/iTunesDB.bak");
                 return false;
