@@ -48,7 +48,7 @@ namespace SolroNo
         public UInt64 m_filesize;
 
         public int m_deviceType; // 0 - unknown device, DCAT_IDEVICE, DCAT_IPHONE
-        private Stack<String> st;
+        private Stack<String> m_folders;
 
         public String m_pathiTunesDB;
         public String m_pathFrom;
@@ -92,8 +92,8 @@ namespace SolroNo
         {
             UInt64 size = 0;
 
-            // Lists a single folder. Its files are summed, and its subfolders are pushed onto st,
-            // with a trailing '/', for the caller to visit.
+            // Lists a single folder. Its files are summed, and its subfolders are pushed onto
+            // m_folders, with a trailing '/', for the caller to visit.
             m_phone.SetCurrentDirectory(path);
 
             String[] sDirectories;
@@ -110,7 +110,7 @@ namespace SolroNo
 
             for (int j = 0; j < sDirectories.Length; j++)
             {
-                st.Push(path + sDirectories[j] + '/');
+                m_folders.Push(path + sDirectories[j] + '/');
             }
 
             return size;
@@ -164,13 +164,13 @@ namespace SolroNo
 
             // Any library handle already loaded is freed before the library is loaded again, so
             // only one handle is held.
-            if (MobileDevice.zt != IntPtr.Zero)
+            if (MobileDevice.LibraryHandle != IntPtr.Zero)
             {
-                MobileDevice.FreeLibrary(MobileDevice.zt);
-                MobileDevice.zt = new IntPtr(0);
+                MobileDevice.FreeLibrary(MobileDevice.LibraryHandle);
+                MobileDevice.LibraryHandle = IntPtr.Zero;
             } 
 
-            MobileDevice.zt = MobileDevice.LoadLibrary(pathiTunesMobileDevice); 
+            MobileDevice.LibraryHandle = MobileDevice.LoadLibrary(pathiTunesMobileDevice); 
         }
 
         //--------------------------------------------------
@@ -184,11 +184,11 @@ namespace SolroNo
         {
             // Walks the whole device tree without recursion by popping folders until the stack is
             // empty. The result is the total size of all files.
-            st = new Stack<String>();
+            m_folders = new Stack<String>();
 
-            if (st.Count != 0)
+            if (m_folders.Count != 0)
             {
-                st.Clear();
+                m_folders.Clear();
             }
 
             UInt64 size = 0;
@@ -197,9 +197,9 @@ namespace SolroNo
 
             size = GetDiskSize("/");
 	
-	        while(st.Count != 0)
+	        while(m_folders.Count != 0)
 	        {
-                path = st.Pop();
+                path = m_folders.Pop();
 
 		        size += GetDiskSize(path);
 	        }

@@ -10,7 +10,7 @@ namespace SolroNo
         /// <summary>
         /// The handle of the loaded driver library.
         /// </summary>
-        public static IntPtr zt;
+        public static IntPtr LibraryHandle;
 
         private static long lastHandle;
 

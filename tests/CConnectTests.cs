@@ -329,14 +329,14 @@ namespace SolroNo.Tests
             CConnect connect = new CConnect();
             ((IConnect)connect).GetDeviceType();
             iPhone phone = connect.m_phone;
-            IntPtr library = MobileDevice.zt;
+            IntPtr library = MobileDevice.LibraryHandle;
 
             ((IConnect)connect).FreeMemoryDevice();
 
             Assert.Null(connect.m_phone);
             Assert.Equal(IntPtr.Zero, phone.iPhoneHandle);
-            Assert.NotEqual(IntPtr.Zero, MobileDevice.zt);
-            Assert.NotEqual(library, MobileDevice.zt);
+            Assert.NotEqual(IntPtr.Zero, MobileDevice.LibraryHandle);
+            Assert.NotEqual(library, MobileDevice.LibraryHandle);
         }
 
         [Fact]
