@@ -2517,15 +2517,15 @@ namespace SolroNo
 
             System.Threading.Thread.Sleep(200);
 
-            int itemp = 0;
+            int ticks = 0;
             while (m_flag < 2)
             {
                 System.Threading.Thread.Sleep(25);
 
                 if (m_flag == 0)
-                    itemp++;
+                    ticks++;
 
-                if (itemp > 200)
+                if (ticks > 200)
                     break;
             }
 
@@ -2542,7 +2542,7 @@ namespace SolroNo
 
             System.Threading.Thread.Sleep(200);
 
-            int itemp = 0;
+            int ticks = 0;
             // The timeout counts only ticks while no device has been seen (m_flag 0). After about
             // 200 ticks of 25 ms, roughly 5 s, it gives up with type 0.
             while (m_flag < 2)
@@ -2550,9 +2550,9 @@ namespace SolroNo
                 System.Threading.Thread.Sleep(25);
 
                 if (m_flag == 0)
-                    itemp++;
+                    ticks++;
 
-                if (itemp > 200)
+                if (ticks > 200)
                 {
                     m_deviceType = 0;
                     break;
@@ -2576,15 +2576,15 @@ namespace SolroNo
 
             System.Threading.Thread.Sleep(200);
 
-            int itemp = 0;
+            int ticks = 0;
             while (m_flag < 2)
             {
                 System.Threading.Thread.Sleep(25);
 
                 if (m_flag == 0)
-                    itemp++;
+                    ticks++;
 
-                if (itemp > 200)
+                if (ticks > 200)
                     break;
             }
 
@@ -2714,16 +2714,16 @@ namespace SolroNo
 	        System.Threading.Thread.Sleep(500);
 
             int res = 0;
-            int itemp = 0;
+            int ticks = 0;
 	        while(m_flag < 2)
 	        {	
 		          System.Threading.Thread.Sleep(50);
 
 		          // About 5 s with no device seen ends the wait.
 		          if (m_flag == 0)
-		              itemp++;
+		              ticks++;
 
-		          if (itemp > 100)
+		          if (ticks > 100)
 		              break;
 	        }
 	
